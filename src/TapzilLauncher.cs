@@ -109,7 +109,9 @@ internal static class TapzilLauncher
         private void ShowRepair()
         {
             if (IsDisposed) return;
-            BeginInvoke(new Action(delegate { Opacity = 1; ShowInTaskbar = true; Show(); BringToFront(); }));
+            // Setting ShowInTaskbar recreates the window handle, so the worker waits here until
+            // that is done: a BeginInvoke from its next Report would otherwise throw meanwhile.
+            Invoke(new Action(delegate { Opacity = 1; ShowInTaskbar = true; Show(); BringToFront(); }));
         }
 
         private void Report(int value, string message)
@@ -156,7 +158,7 @@ internal static class TapzilLauncher
                         return;
                     }
 
-                    // ShowRepair and Report both return without queuing anything once the form is
+                    // ShowRepair and Report both return without invoking anything once the form is
                     // disposed, so a user closing the window mid-repair does not break the worker.
                     ShowRepair();
                     Report(28, "Startup problem: " + error);
