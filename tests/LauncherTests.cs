@@ -22,8 +22,7 @@ public class LauncherTests
         {
             install.Start("a\"b", "C:\\dir\\", "two words", "");
             install.WaitForExit();
-            string[] printed = install.Output.Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
-            Assert.Equal(new[] { "a\"b", "C:\\dir\\", "two words" }, printed.Take(3));
+            Assert.Equal(new[] { "a\"b", "C:\\dir\\", "two words" }, install.Output.Split('\n').Take(3));
             Assert.EndsWith("Tapzil window is ready.", install.LogLines.Last());
         }
     }
@@ -187,10 +186,9 @@ public class LauncherTests
             Assert.Equal(0, Launcher.ExitCode);
         }
 
-        public string WaitForLog(Func<string, bool> line)
+        public void WaitForLog(Func<string, bool> line)
         {
             Until(() => LogLines.Any(line), "a log line");
-            return LogLines.First(line);
         }
 
         public void WritePackage(params Tuple<string, byte[]>[] entries)
