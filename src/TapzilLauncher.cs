@@ -234,8 +234,9 @@ internal static class TapzilLauncher
                 while (sw.ElapsedMilliseconds < 60000)
                 {
                     // A partly written or different file does not count. Only the exact token,
-                    // after trimming, ends the wait with success.
-                    if (File.Exists(probe) && File.ReadAllText(probe).Trim() == Ready) return null;
+                    // after trimming, ends the wait with success. A read that fails while the
+                    // application is still writing the file is tried again on the next poll.
+                    try { if (File.Exists(probe) && File.ReadAllText(probe).Trim() == Ready) return null; } catch (IOException) { }
                     if (p.HasExited) return "Application exited before showing its first window (exit " + p.ExitCode + ")";
                     Thread.Sleep(150);
                 }
