@@ -297,9 +297,9 @@ internal static class TapzilLauncher
                         using (Stream es = entry.Open())
                         using (FileStream fs = File.OpenRead(dest))
                         {
-                            byte[] a = sha.ComputeHash(es);
-                            byte[] b = sha.ComputeHash(fs);
-                            replace = !a.SequenceEqual(b);
+                            byte[] entryHash = sha.ComputeHash(es);
+                            byte[] fileHash = sha.ComputeHash(fs);
+                            replace = !entryHash.SequenceEqual(fileHash);
                         }
                     }
                     if (!replace) continue;
